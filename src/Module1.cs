@@ -7,8 +7,7 @@ namespace cowscriptw
         [System.STAThread]
         public static void Main()
         {
-            string[] commandLineArguments = new string[] { };
-            commandLineArguments = System.Environment.GetCommandLineArgs();
+            string[] commandLineArguments = System.Environment.GetCommandLineArgs();
             // GetCommandLineArgs includes the executable path at index 0, so a length of 1 means
             // no script file was given and the program exits quietly.
             if (commandLineArguments.Length == 1)

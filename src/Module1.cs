@@ -44,7 +44,7 @@ namespace cowscriptw
                 // Commands are matched against the raw line, not the placeholder-replaced text, so
                 // a placeholder can never form a command keyword; only the arguments see the
                 // replacements.
-                if (Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(lines[line], "waitforenter", false))
+                if (lines[line].ToString() == "waitforenter")
                     System.Console.ReadLine();
                 else if (lines[line].ToString().StartsWith("print "))
                 {
@@ -85,12 +85,12 @@ namespace cowscriptw
                             System.Console.WriteLine(ex.Message);
                             // The line index is zero-based here; printErr adds 1, so index 4 is
                             // reported as line 5.
-                            printErr("Got Error from above", fileName, Microsoft.VisualBasic.CompilerServices.Conversions.ToString(line));
+                            printErr("Got Error from above", fileName, line.ToString());
                         }
                     }
                     else
                     {
-                        printErr("needed 2 Arguments but got " + downloadLine.Length.ToString() + ". See docs for help.", fileName, Microsoft.VisualBasic.CompilerServices.Conversions.ToString(line));
+                        printErr("needed 2 Arguments but got " + downloadLine.Length.ToString() + ". See docs for help.", fileName, line.ToString());
                     }
                 }
                 else if (lines[line].ToString().StartsWith("presskeys "))
@@ -120,7 +120,7 @@ namespace cowscriptw
                         System.Console.ReadKey();
                     else
                     {
-                        printErr("Unknown Command", fileName, Microsoft.VisualBasic.CompilerServices.Conversions.ToString(line));
+                        printErr("Unknown Command", fileName, line.ToString());
                         // An unknown command stops the whole script after the error prompt,
                         // whereas download errors let execution continue.
                         break;

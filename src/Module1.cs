@@ -17,7 +17,7 @@ namespace cowscriptw
             // path with no backslash is used whole.
             string fileName = filePath.Split('\\')[filePath.Split('\\').Length - 1];
             var lines = new System.Collections.ArrayList();
-            Microsoft.VisualBasic.FileSystem.FileOpen(1, filePath, Microsoft.VisualBasic.OpenMode.Input, Microsoft.VisualBasic.OpenAccess.Default, Microsoft.VisualBasic.OpenShare.Default, -1);
+            Microsoft.VisualBasic.FileSystem.FileOpen(1, filePath, Microsoft.VisualBasic.OpenMode.Input);
             while (!Microsoft.VisualBasic.FileSystem.EOF(1))
                 lines.Add(Microsoft.VisualBasic.FileSystem.LineInput(1));
             Microsoft.VisualBasic.FileSystem.FileClose(1);

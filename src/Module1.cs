@@ -112,7 +112,7 @@ namespace cowscriptw
                 {
                     // Comment lines are skipped before the "print." and "waitforkey" checks; any
                     // line starting with "REM" counts, including "REMOVE".
-                    if (lines[line].ToString().StartsWith("'") | lines[line].ToString().StartsWith("//") | lines[line].ToString().StartsWith("REM"))
+                    if (lines[line].ToString().StartsWith("'") || lines[line].ToString().StartsWith("//") || lines[line].ToString().StartsWith("REM"))
                         continue;
                     else if (lines[line].ToString().StartsWith("print."))
                         System.Console.WriteLine("");

@@ -134,7 +134,7 @@ namespace cowscriptw
             System.Console.ForegroundColor = System.ConsoleColor.Red;
             // The line number arrives as text and is converted back to a number only to add 1 for
             // display.
-            System.Console.WriteLine("Error at " + fileName + ":" + (Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(line) + 1).ToString() + " > " + reason);
+            System.Console.WriteLine("Error at " + fileName + ":" + (int.Parse(line) + 1).ToString() + " > " + reason);
             System.Console.Write("Press any key to continue . . . ");
             System.Console.ForegroundColor = System.ConsoleColor.White;
             System.Console.ReadKey();
